@@ -207,7 +207,7 @@ namespace Codice.Channels
             if (mCompresor.CheckHeader(responseStream))
             {
                 bDecompressed = Decompress(responseStream, out decompressed, out decompressedLen);
-                responseStream = new MemoryStream(decompressed);
+                responseStream = new MemoryStream(decompressed, 0, decompressedLen);
             }
 
             mFormatter.AssemblyFormat =

@@ -388,6 +388,12 @@ namespace Codice.Channels
             mBuffer = buffer;
         }
 
+        // the transport drops the stream once it has sent it
+        ~PlasticStream()
+        {
+            ReleaseBuffer();
+        }
+
         internal void ReleaseBuffer()
         {
             mBufferPool.ReleaseBuffer(mBuffer);
@@ -396,6 +402,7 @@ namespace Codice.Channels
         internal void CloseWrite()
         {
             mSize = (int)Position;
+            SetLength(mSize);
             Position = 0;
         }
 
