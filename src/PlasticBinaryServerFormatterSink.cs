@@ -396,6 +396,7 @@ namespace Codice.Channels
 
         internal void ReleaseBuffer()
         {
+            GC.SuppressFinalize(this);
             mBufferPool.ReleaseBuffer(mBuffer);
         }
 

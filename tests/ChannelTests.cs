@@ -1,7 +1,5 @@
 using System;
 using System.Collections;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.Remoting.Channels;
 
 using Codice.CM.Common;
@@ -120,11 +118,7 @@ namespace Codice.Channels.Tests
         [Fact]
         public void CallToAServerThatIsDownNamesTheServer()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-
+            int port = TestServer.FreePort();
             TestService service = (TestService)Activator.GetObject(
                 typeof(TestService), "tcp://127.0.0.1:" + port + "/down");
             Exception e = Assert.ThrowsAny<Exception>(() => service.Echo("hello"));

@@ -19,16 +19,32 @@ namespace Codice.Channels.Tests
         public void ServerCertificateIsJudgedAgainstTheStore()
         {
             string store = "test" + Guid.NewGuid().ToString("N");
+            Func<int, bool> connect = port =>
+            {
+                using (ReusableTcpClient client = new ReusableTcpClient("localhost", port))
+                {
+                    try
+                    {
+                        client.GetSslStream(store).Dispose();
+                        return true;
+                    }
+                    catch (AuthenticationException)
+                    {
+                        return false;
+                    }
+                }
+            };
             X509Certificate2 first = MakeCertificate("localhost");
 
-            Assert.False(Accepts(MakeCertificate("otherhost"), store));
-            Assert.True(Accepts(first, store));
+            Assert.False(Serve(MakeCertificate("otherhost"), connect));
+            Assert.True(Serve(first, connect));
             Assert.Equal(first.Thumbprint, Stored(store).Thumbprint);
-            Assert.True(Accepts(first, store));
-            Assert.False(Accepts(MakeCertificate("localhost"), store));
+            Assert.True(Serve(first, connect));
+            Assert.False(Serve(MakeCertificate("localhost"), connect));
         }
 
-        static bool Accepts(X509Certificate2 certificate, string store)
+        // serves one TLS connection on 127.0.0.1 with the certificate while connect(port) runs
+        internal static bool Serve(X509Certificate2 certificate, Func<int, bool> connect)
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -50,16 +66,7 @@ namespace Codice.Channels.Tests
 
             try
             {
-                using (ReusableTcpClient client = new ReusableTcpClient(
-                    "localhost", ((IPEndPoint)listener.LocalEndpoint).Port))
-                {
-                    client.GetSslStream(store).Dispose();
-                    return true;
-                }
-            }
-            catch (AuthenticationException)
-            {
-                return false;
+                return connect(((IPEndPoint)listener.LocalEndpoint).Port);
             }
             finally
             {
@@ -78,7 +85,7 @@ namespace Codice.Channels.Tests
         }
 
         // a self-signed certificate for the host, made by openssl in a form Mono reads
-        static X509Certificate2 MakeCertificate(string host)
+        internal static X509Certificate2 MakeCertificate(string host)
         {
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);

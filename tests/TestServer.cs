@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
@@ -116,6 +118,15 @@ namespace Codice.Channels.Tests
             RemotingServices.Marshal(mService, name);
             Service = (TestService)Activator.GetObject(
                 typeof(TestService), mChannel.GetUrlsForUri(name)[0]);
+        }
+
+        public static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         public void Dispose()
