@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Runtime.Remoting.Channels;
 
 using Codice.CM.Common;
 using Xunit;
@@ -74,6 +73,7 @@ namespace Codice.Channels.Tests
                 byte[] small = { 1, 2, 3 };
 
                 Assert.Equal(large, server.Service.GetData(large).GetBuffer());
+                Assert.True(server.Responses.LastLength < large.Length + 1000);
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
                 Assert.Equal(small, server.Service.GetData(small).GetBuffer());
