@@ -776,14 +776,20 @@ namespace Codice.Channels
       // Now check whether there is a certificate in the store for this host
       // and whether it matches
 
-      IntPtr servercert;
+      IntPtr servercert = IntPtr.Zero;
 
-      servercert = CertFindCertificateInStore(mStoreHandle,
-                                              ENCODING_TYPE,
-                                              0,
-                                              CERT_FIND_SUBJECT_STR,
-                                              mClient.Host,
-                                              IntPtr.Zero);
+      // The subject search matches any part of the subject, so we go on
+      // until we find the certificate whose subject is this very host
+      do
+      {
+        servercert = CertFindCertificateInStore(mStoreHandle,
+                                                ENCODING_TYPE,
+                                                0,
+                                                CERT_FIND_SUBJECT_STR,
+                                                mClient.Host,
+                                                servercert);
+      } while (servercert != IntPtr.Zero &&
+               new X509Certificate(servercert).GetName() != ("CN=" + mClient.Host));
       
       if (servercert != IntPtr.Zero)
       {

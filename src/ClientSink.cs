@@ -247,12 +247,12 @@ namespace Codice.Channels
                 // release decompression buffer
                 if (bDecompressed)
                     Compression.CompressionPool.ReleaseBuffer(decompressed);
-            }
 
-            // close and dispose the streams
-            origResponseStream.Close();
-            if (origResponseStream != responseStream)
-                responseStream.Close();
+                // close and dispose the streams
+                origResponseStream.Close();
+                if (origResponseStream != responseStream)
+                    responseStream.Close();
+            }
 
             PlasticBinaryServerFormatterSink.SetCallContextFromMsg(retMsg);
             return retMsg;

@@ -279,11 +279,16 @@ namespace Codice.Channels
             if (!bCompressed)
                 mCompressor.WriteNoCompressedHeader(responseStream);
 
-            mFormatter.AssemblyFormat = bException ?
-                System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple :
-                System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Full;
+            // the formatter is shared by every call: keep its assembly style
+            // for this response until it is written
+            lock (mFormatter)
+            {
+                mFormatter.AssemblyFormat = bException ?
+                    System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple :
+                    System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Full;
 
-            mFormatter.Serialize(responseStream, responseMsg);
+                mFormatter.Serialize(responseStream, responseMsg);
+            }
 
             if (bDynamicMethod)
             {
@@ -330,8 +335,7 @@ namespace Codice.Channels
             {
                 BinaryReader reader = new BinaryReader(stream);
                 int size = reader.ReadInt32();
-                byte[] fileContents = new byte[size];
-                reader.Read(fileContents, 0, size);
+                byte[] fileContents = reader.ReadBytes(size);
                 (methodResponse.ReturnValue as DataPacket).InitFromBuffer(fileContents);
             }
 

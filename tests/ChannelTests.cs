@@ -1,5 +1,10 @@
 using System;
 using System.Collections;
+using System.IO;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Tcp;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Serialization.Formatters.Binary;
 
 using Codice.CM.Common;
 using Xunit;
@@ -80,6 +85,33 @@ namespace Codice.Channels.Tests
                 Assert.True(server.Responses.LastLength < large.Length);
                 Assert.Equal(large, server.Service.GetData(large).GetBuffer());
             }
+        }
+
+        [Fact]
+        public void DataPacketOfAResponseSentToTheServerIsReadWhole()
+        {
+            byte[] bytes = new byte[100000];
+            new Random(2).NextBytes(bytes);
+            DataPacket packet = new DataPacket();
+            packet.InitFromBuffer(bytes);
+            PiecewiseStream request = new PiecewiseStream();
+            new BinaryFormatter().Serialize(request, new ReturnMessage(packet, null, 0, null, null));
+            BinaryWriter writer = new BinaryWriter(request);
+            writer.Write(bytes.Length);
+            writer.Write(bytes);
+            request.Position = 0;
+
+            RequestRecorder next = new RequestRecorder();
+            TransportHeaders headers = new TransportHeaders();
+            headers[CommonTransportKeys.RequestUri] = "/peer";
+            IMessage responseMsg;
+            ITransportHeaders responseHeaders;
+            Stream responseStream;
+            new PlasticBinaryServerFormatterSink(next, new TcpChannel(), false, true).ProcessMessage(
+                new ServerChannelSinkStack(), null, headers, request,
+                out responseMsg, out responseHeaders, out responseStream);
+
+            Assert.Equal(bytes, ((DataPacket)((IMethodReturnMessage)next.LastRequest).ReturnValue).GetBuffer());
         }
 
         [Fact]

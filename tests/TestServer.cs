@@ -203,4 +203,55 @@ namespace Codice.Channels.Tests
 
         IServerChannelSink mNextSink;
     }
+
+    // the last sink of a server chain: keeps the request message it is handed
+    public class RequestRecorder : IServerChannelSink
+    {
+        public IMessage LastRequest;
+
+        public ServerProcessing ProcessMessage(
+            IServerChannelSinkStack sinkStack, IMessage requestMsg,
+            ITransportHeaders requestHeaders, Stream requestStream,
+            out IMessage responseMsg, out ITransportHeaders responseHeaders,
+            out Stream responseStream)
+        {
+            LastRequest = requestMsg;
+            responseMsg = null;
+            responseHeaders = null;
+            responseStream = null;
+            return ServerProcessing.Async;
+        }
+
+        public void AsyncProcessResponse(
+            IServerResponseChannelSinkStack sinkStack, object state,
+            IMessage msg, ITransportHeaders headers, Stream stream)
+        {
+        }
+
+        public Stream GetResponseStream(
+            IServerResponseChannelSinkStack sinkStack, object state,
+            IMessage msg, ITransportHeaders headers)
+        {
+            return null;
+        }
+
+        public IServerChannelSink NextChannelSink
+        {
+            get { return null; }
+        }
+
+        public IDictionary Properties
+        {
+            get { return null; }
+        }
+    }
+
+    // a network stream's way: a read returns at most 1000 bytes
+    public class PiecewiseStream : MemoryStream
+    {
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            return base.Read(buffer, offset, Math.Min(count, 1000));
+        }
+    }
 }
