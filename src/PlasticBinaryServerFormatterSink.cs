@@ -19,11 +19,11 @@ namespace Codice.Channels
         IServerChannelSink
     {
         public PlasticBinaryServerFormatterSink(
-            IServerChannelSink nextSink, IChannelReceiver mReceiver,
+            IServerChannelSink nextSink, IChannelReceiver receiver,
             bool bCompress, bool bSerialize)
         {
             mNextSink = nextSink;
-            this.mReceiver = mReceiver;
+            mReceiver = receiver;
             mbCompress = bCompress;
             mbSerialize = bSerialize;
         }
@@ -477,7 +477,7 @@ namespace Codice.Channels
             DataPacket.CustomChannel = true;
             SerializationBase.SinkSerialization = true;
 
-            log4net.ILog mLog = log4net.LogManager.GetLogger("Channel");
+            log4net.ILog log = log4net.LogManager.GetLogger("Channel");
 
             foreach (DictionaryEntry entry in properties)
             {
@@ -493,19 +493,19 @@ namespace Codice.Channels
                             case "none": 
                                 SerializationBase.CompressData = false; 
                                 mbCompress = false; 
-                                mLog.Info("'none' compression mode set");
+                                log.Info("'none' compression mode set");
                                 break;
 
                             case "sinklevel": 
                                 SerializationBase.CompressData = false; 
                                 mbCompress = true;
-                                mLog.Info("'sinklevel' compression mode set. all metadata will be serialized");
+                                log.Info("'sinklevel' compression mode set. all metadata will be serialized");
                                 break;
 
                             case "objectlevel": 
                                 SerializationBase.CompressData = true; 
                                 mbCompress = false;
-                                mLog.Info("'objectlevel' compression mode set. only specific objects will be serialized");
+                                log.Info("'objectlevel' compression mode set. only specific objects will be serialized");
                                 break;
                         }
                         break;
@@ -513,14 +513,14 @@ namespace Codice.Channels
                     case "SerializationObjectsAtSink" :
                         SerializationBase.SinkSerialization = bool.Parse(entry.Value.ToString());
                         mbSerializeAtSink = SerializationBase.SinkSerialization;
-                        mLog.InfoFormat("'SerializationObjectsAtSink' is set to '{0}'. True means SerializationBase descendants are " +
+                        log.InfoFormat("'SerializationObjectsAtSink' is set to '{0}'. True means SerializationBase descendants are " +
                             " directly written into the response buffer", mbSerializeAtSink);
                         break;
 
                     case "BufferPoolMax":
                         int bufferPoolMax = int.Parse(entry.Value.ToString());
                         PlasticStream.SetBufferPoolLimit(bufferPoolMax);
-                        mLog.InfoFormat("'BufferPoolMax' is set to '{0}'. It sets the maximum number of available buffers for object data" +
+                        log.InfoFormat("'BufferPoolMax' is set to '{0}'. It sets the maximum number of available buffers for object data" +
                             " transfers", bufferPoolMax);
                         break;
                 }
