@@ -204,7 +204,7 @@ namespace Codice.Channels
             int decompressedLen = 0;
             bool bDecompressed = false;
 
-            if (mCompresor.CheckHeader(responseStream))
+            if (mCompressor.CheckHeader(responseStream))
             {
                 bDecompressed = Decompress(responseStream, out decompressed, out decompressedLen);
                 responseStream = new MemoryStream(decompressed, 0, decompressedLen);
@@ -275,7 +275,7 @@ namespace Codice.Channels
                 {
                     int dataLen = (int)stream.Length;
                     stream.Read(buffer, 0, dataLen);
-                    return mCompresor.Uncompress(
+                    return mCompressor.Uncompress(
                         buffer, dataLen, false, out decompressed, out decompressedLen);
                 }
                 finally
@@ -296,7 +296,7 @@ namespace Codice.Channels
                     decompressData.Write(chunk, 0, readBytes);
                     totalBytes += readBytes;
                 }
-                bool res = mCompresor.Uncompress(
+                bool res = mCompressor.Uncompress(
                     decompressData.GetBuffer(), totalBytes, false, out decompressed, out decompressedLen);
                 decompressData.Close();
                 decompressData = null;
@@ -312,7 +312,7 @@ namespace Codice.Channels
         System.Runtime.Serialization.Formatters.Binary.BinaryFormatter
          mFormatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
 
-        Compression mCompresor = new Compression();
+        Compression mCompressor = new Compression();
         #endregion
     }
 }
