@@ -174,7 +174,7 @@ namespace Codice.Channels
 
       ConstructorInfo c = x509store_type.GetConstructor(types);
       object[] args = new object[2];
-      args[0] = (object) name;
+      args[0] = name;
       args[1] = location;
 
       return c.Invoke(args);
@@ -223,7 +223,7 @@ namespace Codice.Channels
 
       ConstructorInfo c = x509certificate2_type.GetConstructor(types);
       object[] args = new object[1];
-      args[0] = (object) cert;
+      args[0] = cert;
 
       return c.Invoke(args);
     }

@@ -441,8 +441,7 @@ namespace Codice.Channels
 
         internal static FixedMemoryStream FromBuffer(byte[] buffer)
         {
-            FixedMemoryStream stream = new FixedMemoryStream(buffer);
-            return stream;
+            return new FixedMemoryStream(buffer);
         }
 
         #region MemoryStream override
@@ -542,10 +541,8 @@ namespace Codice.Channels
             if (next != null)
                 nextSink = next.CreateSink(channel);
 
-            PlasticBinaryServerFormatterSink sink = new PlasticBinaryServerFormatterSink(
+            return new PlasticBinaryServerFormatterSink(
                 nextSink, channel, mbCompress, mbSerializeAtSink);
-
-            return sink;
         }
 
         public void GetChannelData(
